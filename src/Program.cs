@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.IO;
-using System.Runtime.Remoting.Messaging;
 
 using PsaFactory;
 using System.Security.Policy;
@@ -999,8 +998,8 @@ Backup node option:
         /// <summary>
         /// Counts verbosity and removes the tokens it counts. "-vvv" adds 3 and "--verbose" adds 1,
         /// and repeated tokens add together. A token like "-verbose" has a letter other than v
-        /// after the dash, so it counts 0 and is left in place. With no verbose token at all, the
-        /// level defaults to 2, so a single -v gives 1, which is lower than the default.
+        /// after the dash, so it counts 0 and is left in place. The count is added to the default
+        /// level 2, so no verbose token gives 2, a single -v gives 3 and -vv gives 4.
         /// </summary>
         static private int getVerboseLevel(List<string> arguments)
         {
@@ -1038,8 +1037,7 @@ Backup node option:
                     index++;
             }
 
-            if ( retVal == 0 )
-                retVal = 2;        // default value
+            retVal += 2;        // default value
 
             return retVal;
         }
