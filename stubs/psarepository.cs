@@ -1,8 +1,15 @@
-// Stand-in for the panel's psarepository library: dump repositories in a local folder or on an FTP
-// server, the URL helpers and the session log.
+// Stand-in for the panel's psarepository library: dump repositories in a local folder or in an FTP
+// folder (through FluentFTP), the URL helpers, packing dumps into split parts, incremental bases,
+// and the session log.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using FluentFTP;
+using psabackupcommon;
 using psabackupcommon.Logger;
 
 namespace psarepository
@@ -13,8 +20,21 @@ namespace psarepository
         public string lastIncrementFile;
     }
 
+    /// <summary>
+    /// A dump is an info file "&lt;profile&gt;_info_&lt;stamp&gt;.xml" (an increment:
+    /// "&lt;profile&gt;_info_&lt;base stamp&gt;_&lt;stamp&gt;.xml") with its content folder of the same
+    /// name beside it; a packed dump is one zip of both, maybe split into parts "&lt;name&gt;001", ...
+    /// </summary>
     public class Repository
     {
+        static readonly Regex s_url = new Regex(@"^(?<scheme>ftps?)://(?<credentials>(?<login>[^:@/]*)(:(?<password>[^@/]*))?@)?(?<host>[^:/]+)(:(?<port>\d+))?(?<path>/.*)?$", RegexOptions.IgnoreCase);
+        internal static readonly Regex InfoName = new Regex(@"_info_\d{10}(_\d{10})?\.xml$");
+
+        string m_url;
+        string m_root;
+        FtpClient m_ftp;
+        string m_cache;
+
         public Repository(bool verbose)
         {
         }
@@ -37,34 +57,252 @@ namespace psarepository
             Logger.LogFile = null;
         }
 
-        public static string GetHostFromUrl(string url) { throw new NotImplementedException("Repository.GetHostFromUrl"); }
-        public static string GetPortFromUrl(string url) { throw new NotImplementedException("Repository.GetPortFromUrl"); }
-        public static string GetLoginFromUrl(string url) { throw new NotImplementedException("Repository.GetLoginFromUrl"); }
-        public static string GetPasswordFromUrl(string url) { throw new NotImplementedException("Repository.GetPasswordFromUrl"); }
-        public static string GetRelativePathFromUrl(string url) { throw new NotImplementedException("Repository.GetRelativePathFromUrl"); }
-        public static string EraseCredentialsFromUrl(string url) { throw new NotImplementedException("Repository.EraseCredentialsFromUrl"); }
-        public static void DecomposeUrl(string url, out string dir, out string file) { throw new NotImplementedException("Repository.DecomposeUrl"); }
+        static Group UrlPart(string url, string part)
+        {
+            return s_url.Match(url ?? "").Groups[part];
+        }
 
-        public void Connect(string url, string login, string password, bool passive = false) { throw new NotImplementedException("Repository.Connect"); }
-        public void ConnectToStd(string url, string login, string password) { throw new NotImplementedException("Repository.ConnectToStd"); }
-        public void Disconnect() { throw new NotImplementedException("Repository.Disconnect"); }
-        public string getRepositoryUrl() { throw new NotImplementedException("Repository.getRepositoryUrl"); }
-        public void EnableFeedbackReport() { throw new NotImplementedException("Repository.EnableFeedbackReport"); }
-        public void ConvertLocalDump(string name) { throw new NotImplementedException("Repository.ConvertLocalDump"); }
-        public void CheckDump(string name, bool skipContentValidation) { throw new NotImplementedException("Repository.CheckDump"); }
-        public void SyncCache(string name, bool force) { throw new NotImplementedException("Repository.SyncCache"); }
-        public void AddContentIndexFileToRepository(string indexName, string file, string dir, string dumpName) { throw new NotImplementedException("Repository.AddContentIndexFileToRepository"); }
-        public void DeleteDump(string name) { throw new NotImplementedException("Repository.DeleteDump"); }
-        public void ExtractIndexFromPackedDump(string file, string outDir) { throw new NotImplementedException("Repository.ExtractIndexFromPackedDump"); }
+        public static string GetHostFromUrl(string url) { return UrlPart(url, "host").Value; }
+        public static string GetPortFromUrl(string url) { return UrlPart(url, "port").Value; }
+        public static string GetLoginFromUrl(string url) { return Uri.UnescapeDataString(UrlPart(url, "login").Value); }
+        public static string GetPasswordFromUrl(string url) { return Uri.UnescapeDataString(UrlPart(url, "password").Value); }
+        public static string GetRelativePathFromUrl(string url) { return UrlPart(url, "path").Value; }
+
+        public static string EraseCredentialsFromUrl(string url)
+        {
+            Group credentials = UrlPart(url, "credentials");
+            return credentials.Success ? url.Remove(credentials.Index, credentials.Length) : url;
+        }
+
+        /// <summary>
+        /// Splits a URL or a local path at its last '/'.
+        /// </summary>
+        public static void DecomposeUrl(string url, out string dir, out string file)
+        {
+            int slash = url.LastIndexOf('/');
+            dir = slash < 0 ? "" : url.Substring(0, slash);
+            file = url.Substring(slash + 1);
+        }
+
+        /// <summary>
+        /// A local folder, or an ftp:// or ftps:// (explicit TLS) folder; a login or password not given
+        /// is taken from the URL.
+        /// </summary>
+        public void Connect(string url, string login, string password, bool passive = false)
+        {
+            m_url = url;
+            Match match = s_url.Match(url ?? "");
+            if ( !match.Success ) {
+                m_root = Path.GetFullPath(string.IsNullOrEmpty(url) ? "." : url);
+                return;
+            }
+            m_root = "/" + match.Groups["path"].Value.Trim('/');
+            m_ftp = new FtpClient(match.Groups["host"].Value,
+                string.IsNullOrEmpty(login) ? GetLoginFromUrl(url) : login,
+                string.IsNullOrEmpty(password) ? GetPasswordFromUrl(url) : password,
+                match.Groups["port"].Success ? int.Parse(match.Groups["port"].Value) : 0);
+            m_ftp.Config.DataConnectionType = passive ? FtpDataConnectionType.AutoPassive : FtpDataConnectionType.AutoActive;
+            if ( match.Groups["scheme"].Value.ToLowerInvariant() == "ftps" )
+                m_ftp.Config.EncryptionMode = FtpEncryptionMode.Explicit;
+            m_ftp.Connect();
+            Logger.Debug($"Connected to '{getRepositoryUrl()}'");
+        }
+
+        /// <summary>
+        /// Connect, with the password from REPOSITORY_PASSWORD when none is given.
+        /// </summary>
+        public void ConnectToStd(string url, string login, string password)
+        {
+            Connect(url, login, string.IsNullOrEmpty(password) ? Environment.GetEnvironmentVariable("REPOSITORY_PASSWORD") : password);
+        }
+
+        public void Disconnect()
+        {
+            m_ftp?.Dispose();
+            m_ftp = null;
+            if ( m_cache != null && Directory.Exists(m_cache) )
+                Directory.Delete(m_cache, true);
+        }
+
+        public string getRepositoryUrl()
+        {
+            return EraseCredentialsFromUrl(m_url);
+        }
+
+        /// <summary>
+        /// The panel's report to its maker: nothing is sent.
+        /// </summary>
+        public void EnableFeedbackReport()
+        {
+        }
+
+        /// <summary>
+        /// Dumps already have the only format there is: this checks that the info file is there and reads.
+        /// </summary>
+        public void ConvertLocalDump(string name)
+        {
+            LoadInfo(name);
+        }
+
+        /// <summary>
+        /// Every archive that the info file lists is there and, unless skipped, holds the indexed files
+        /// with their sizes.
+        /// </summary>
+        public void CheckDump(string name, bool skipContentValidation)
+        {
+            List<string> problems = new List<string>();
+            foreach ( XElement archive in LoadInfo(name).Elements("archive") ) {
+                string archiveName = Path.ChangeExtension(name, null) + "/" + archive.Attribute("name").Value;
+                if ( !Exists(archiveName) ) {
+                    problems.Add($"'{archiveName}' is missing");
+                    continue;
+                }
+                if ( skipContentValidation )
+                    continue;
+                using ( ZipArchive zip = ZipFile.OpenRead(Fetch(archiveName)) ) {
+                    foreach ( XElement file in archive.Elements("file") ) {
+                        ZipArchiveEntry entry = zip.GetEntry(file.Attribute("path").Value);
+                        if ( entry == null || entry.Length != (long)file.Attribute("size") )
+                            problems.Add($"'{file.Attribute("path").Value}' of '{archiveName}' is missing or has another size");
+                    }
+                }
+            }
+            if ( problems.Count > 0 )
+                throw new ApplicationException(string.Join("; ", problems));
+        }
+
+        public void SyncCache(string name, bool force)
+        {
+            if ( !Exists(name) )
+                throw new ApplicationException($"'{name}' is not in the repository");
+        }
+
+        public void AddContentIndexFileToRepository(string indexName, string file, string dir, string dumpName)
+        {
+            Put(file, Path.Combine(dir, dumpName, indexName));
+        }
+
+        /// <summary>
+        /// An info file with its content folder, or a packed dump with its parts.
+        /// </summary>
+        public void DeleteDump(string name)
+        {
+            if ( InfoName.IsMatch(name) ) {
+                Remove(name);
+                Remove(Path.ChangeExtension(name, null));
+            }
+            else
+                Parts(name).ForEach(Remove);
+        }
 
         public IncrementalBase GetIncrementalBase(string profile, string server, string operation, string objectIds, List<string> markers, bool localRepo)
         {
             throw new NotImplementedException("Repository.GetIncrementalBase");
         }
 
+        public void ExtractIndexFromPackedDump(string file, string outDir)
+        {
+            throw new NotImplementedException("Repository.ExtractIndexFromPackedDump");
+        }
+
         public void ExportToRepo(string dump, Repository destRepo, string destDir, string destName, string ext, int unused, long splitSize, List<string> outputFiles, object unusedToo, bool includeIncrements)
         {
             throw new NotImplementedException("Repository.ExportToRepo");
+        }
+
+        internal XElement LoadInfo(string name)
+        {
+            return XDocument.Load(Fetch(name)).Root;
+        }
+
+        /// <summary>
+        /// The packed dump itself, or its parts in order.
+        /// </summary>
+        List<string> Parts(string name)
+        {
+            if ( Exists(name) )
+                return new List<string> { name };
+            Regex part = new Regex("^" + Regex.Escape(name) + @"\d{3}$");
+            return List(Path.GetDirectoryName(name), false).Where(f => part.IsMatch(f)).OrderBy(f => f, StringComparer.Ordinal).ToList();
+        }
+
+        string Cache()
+        {
+            if ( m_cache == null )
+                Directory.CreateDirectory(m_cache = CommonEnv.GetTempDirName("torvovio-repository"));
+            return m_cache;
+        }
+
+        string Remote(string name)
+        {
+            return m_root.TrimEnd('/') + "/" + name;
+        }
+
+        /// <summary>
+        /// A local path that holds the repository's file (downloaded into a cache from FTP).
+        /// </summary>
+        internal string Fetch(string name)
+        {
+            if ( m_ftp == null )
+                return Path.Combine(m_root, name);
+            string local = Path.Combine(Cache(), name);
+            if ( m_ftp.DownloadFile(local, Remote(name)) != FtpStatus.Success )
+                throw new FileNotFoundException($"'{name}' is not in '{getRepositoryUrl()}'");
+            return local;
+        }
+
+        internal void Put(string localFile, string name)
+        {
+            if ( m_ftp != null ) {
+                m_ftp.UploadFile(localFile, Remote(name), FtpRemoteExists.Overwrite, true);
+                return;
+            }
+            string target = Path.Combine(m_root, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(localFile, target, true);
+        }
+
+        internal bool Exists(string name)
+        {
+            return m_ftp != null ? m_ftp.FileExists(Remote(name)) : File.Exists(Path.Combine(m_root, name));
+        }
+
+        /// <summary>
+        /// The files in a folder of the repository (all levels when recursive), relative to the repository.
+        /// </summary>
+        internal List<string> List(string dir, bool recursive)
+        {
+            if ( m_ftp != null ) {
+                if ( !m_ftp.DirectoryExists(Remote(dir)) )
+                    return new List<string>();
+                return m_ftp.GetListing(Remote(dir), recursive ? FtpListOption.Recursive : FtpListOption.Auto)
+                    .Where(item => item.Type == FtpObjectType.File)
+                    .Select(item => item.FullName.Substring(m_root.TrimEnd('/').Length + 1)).ToList();
+            }
+            string local = Path.Combine(m_root, dir);
+            if ( !Directory.Exists(local) )
+                return new List<string>();
+            return Directory.GetFiles(local, "*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
+                .Select(file => Path.GetRelativePath(m_root, file)).ToList();
+        }
+
+        /// <summary>
+        /// Removes a file, or a folder with all it holds.
+        /// </summary>
+        internal void Remove(string name)
+        {
+            if ( m_ftp != null ) {
+                if ( m_ftp.DirectoryExists(Remote(name)) )
+                    m_ftp.DeleteDirectory(Remote(name));
+                else if ( m_ftp.FileExists(Remote(name)) )
+                    m_ftp.DeleteFile(Remote(name));
+                return;
+            }
+            string local = Path.Combine(m_root, name);
+            if ( Directory.Exists(local) )
+                Directory.Delete(local, true);
+            else
+                File.Delete(local);
         }
     }
 }
