@@ -213,10 +213,10 @@ Backup node option:
 
         /// <summary>
         /// Used as the split size whenever a parsed split value is positive but under 10000 bytes,
-        /// so small requests are replaced rather than honoured. A plain "-s" gets "2G" from the
-        /// command-line parsing, not this constant.
+        /// so small requests are replaced rather than honoured. It is the default split size of the
+        /// help page, 2 gigabytes, which a plain "-s" gets as "2G" from the command-line parsing.
         /// </summary>
-        const long DEF_SPLIT_SIZE = 11;
+        const long DEF_SPLIT_SIZE = 2L * 1024 * 1024 * 1024;
 
         /// <summary>
         /// Never returns: it throws AppExitException carrying the help text, and Main prints that

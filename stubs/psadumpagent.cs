@@ -3,7 +3,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
+using PsaFactory;
 using psabackupcommon.Logger;
+using psarepository;
 
 namespace psadumpagent
 {
@@ -121,38 +124,81 @@ namespace psadumpagent
         }
     }
 
+    /// <summary>
+    /// The dump agent's repository, and the export of its dump to Params.ExportTarget.
+    /// </summary>
     public class DumpRepository
     {
         readonly DumpEnv m_env;
+        Repository m_destination;
+        string m_dumpName;
+        readonly List<string> m_written = new List<string>();
+        readonly List<string> m_exported = new List<string>();
 
         public DumpRepository(DumpEnv env)
         {
             m_env = env;
         }
 
-        public psarepository.Repository Repository { get; internal set; }
+        public Repository Repository { get; internal set; }
         public bool HasExportFinished { get; private set; }
         public bool HasExportFailed { get; private set; }
         public string ExportError { get; private set; }
 
+        /// <summary>
+        /// Writes the packed dump to the target: its file name with the dump's stamps before the
+        /// extension, or the dump's own name when the target is a folder. A failure is recorded, not thrown.
+        /// </summary>
         public void ExportFile(string name)
         {
-            throw new NotImplementedException("DumpRepository.ExportFile");
+            m_dumpName = name;
+            ExportTarget target = m_env.Params.ExportTarget;
+            try {
+                string dir;
+                string file;
+                Repository.DecomposeUrl(target.Url, out dir, out file);
+                if ( target.Target == ExportTarget.TargetType.FILE && Directory.Exists(target.Url) ) {
+                    dir = target.Url;
+                    file = "";
+                }
+                string stamps = Regex.Match(name, @"_info(_\d{10}(_\d{10})?)\.xml$").Groups[1].Value;
+                m_destination = new Repository(m_env.Params.m_verboseLevel > 0);
+                m_destination.Connect(dir, target.Login, Psafactory.psa.DecryptPassword(target.Password), target.PassiveMode);
+                Repository.ExportToRepo(name, m_destination, "", file == "" ? "" : Path.GetFileNameWithoutExtension(file) + stamps, Path.GetExtension(file),
+                    0, target.SplitSize, m_written, null, false);
+                m_exported.AddRange(m_written.ConvertAll(written => Path.Combine(dir, written)));
+            }
+            catch ( Exception ex ) {
+                HasExportFailed = true;
+                ExportError = $"Cannot export dump '{name}' to '{target.Url}': {ex.Message}";
+            }
         }
 
+        /// <summary>
+        /// Removes the local dump unless it is to be kept.
+        /// </summary>
         public void FinishExport()
         {
-            throw new NotImplementedException("DumpRepository.FinishExport");
+            HasExportFinished = true;
+            m_destination?.Disconnect();
+            if ( !m_env.Params.m_keepLocalBackup && !(HasExportFailed && m_env.Params.m_keepLocalBackupIfExportFailed) )
+                Repository.DeleteDump(m_dumpName);
         }
 
+        /// <summary>
+        /// Removes what this export wrote.
+        /// </summary>
         public void CancelExport()
         {
-            throw new NotImplementedException("DumpRepository.CancelExport");
+            if ( m_destination != null ) {
+                m_written.ForEach(m_destination.Remove);
+                m_destination.Disconnect();
+            }
         }
 
         public List<string> GetExportedFiles()
         {
-            throw new NotImplementedException("DumpRepository.GetExportedFiles");
+            return m_exported;
         }
     }
 }

@@ -205,9 +205,72 @@ namespace psarepository
             throw new NotImplementedException("Repository.ExtractIndexFromPackedDump");
         }
 
+        /// <summary>
+        /// Packs the dump (a packed dump is taken as it is) and writes it to destRepo as destName + ext
+        /// (the dump's own name and .zip when both are empty), in parts of splitSize bytes when it is
+        /// larger; each name written is added to outputFiles.
+        /// </summary>
         public void ExportToRepo(string dump, Repository destRepo, string destDir, string destName, string ext, int unused, long splitSize, List<string> outputFiles, object unusedToo, bool includeIncrements)
         {
-            throw new NotImplementedException("Repository.ExportToRepo");
+            string packed = InfoName.IsMatch(dump) ? Pack(dump, includeIncrements) : FetchPacked(dump);
+            string name = string.IsNullOrEmpty(destName + ext) ? Path.ChangeExtension(Path.GetFileName(dump), ".zip") : destName + ext;
+            if ( splitSize <= 0 || new FileInfo(packed).Length <= splitSize ) {
+                destRepo.Put(packed, Path.Combine(destDir, name));
+                outputFiles.Add(name);
+                return;
+            }
+            byte[] buffer = new byte[Math.Min(splitSize, 1 << 20)];
+            using ( FileStream input = File.OpenRead(packed) ) {
+                for ( int index = 1; input.Position < input.Length; index++ ) {
+                    string part = name + index.ToString("000");
+                    string local = Path.Combine(Cache(), part);
+                    using ( FileStream output = File.Create(local) ) {
+                        int read;
+                        for ( long left = splitSize; left > 0 && (read = input.Read(buffer, 0, (int)Math.Min(buffer.Length, left))) > 0; left -= read )
+                            output.Write(buffer, 0, read);
+                    }
+                    destRepo.Put(local, Path.Combine(destDir, part));
+                    File.Delete(local);
+                    outputFiles.Add(part);
+                }
+            }
+        }
+
+        /// <summary>
+        /// One zip of the dump's info file and content folder.
+        /// </summary>
+        string Pack(string dump, bool includeIncrements)
+        {
+            List<string> dumps = new List<string> { dump };
+            string packed = Path.Combine(Cache(), Guid.NewGuid().ToString("N") + ".zip");
+            using ( ZipArchive zip = ZipFile.Open(packed, ZipArchiveMode.Create) ) {
+                foreach ( string name in dumps ) {
+                    zip.CreateEntryFromFile(Fetch(name), name);
+                    foreach ( string file in List(Path.ChangeExtension(name, null), true) )
+                        zip.CreateEntryFromFile(Fetch(file), file);
+                }
+            }
+            return packed;
+        }
+
+        /// <summary>
+        /// A local path that holds the packed dump, its parts joined.
+        /// </summary>
+        string FetchPacked(string name)
+        {
+            List<string> parts = Parts(name);
+            if ( parts.Count == 1 && parts[0] == name )
+                return Fetch(name);
+            if ( parts.Count == 0 )
+                throw new FileNotFoundException($"'{name}' is not in '{getRepositoryUrl()}'");
+            string joined = Path.Combine(Cache(), Guid.NewGuid().ToString("N") + ".zip");
+            using ( FileStream output = File.Create(joined) ) {
+                foreach ( string part in parts ) {
+                    using ( FileStream input = File.OpenRead(Fetch(part)) )
+                        input.CopyTo(output);
+                }
+            }
+            return joined;
         }
 
         internal XElement LoadInfo(string name)
