@@ -1459,8 +1459,8 @@ Backup node option:
         }
 
         /// <summary>
-        /// Extracts the last increment's index into outDir when one is named. Extraction errors are
-        /// only logged as warnings, and the method returns true in every case.
+        /// Extracts the last increment's index into outDir when one is named. An extraction error is
+        /// logged as a warning and returns false, so that a full dump is made instead.
         /// </summary>
         static private bool loadIndexFromExternalRepository(Repository dstRepo, DumpParams dumpParams, string localFile, FtpSettings ftp, string outDir, string lastIncrementFile)
         {
@@ -1472,6 +1472,7 @@ Backup node option:
                 }
                 catch ( Exception ) {
                     Logger.Warning("Unable to load previous backup index required for making incremental backup, full dump will be created instead");
+                    return false;
                 }
             }
 

@@ -164,7 +164,23 @@ namespace psa9dumpagent
             Dictionary<string, string> index = new Dictionary<string, string>();
             if ( string.IsNullOrEmpty(Params.m_incrementalCreationDate) )
                 return index;
-            throw new NotImplementedException("PsaDumpEnv: increments");
+            XElement info = null;
+            if ( !string.IsNullOrEmpty(Params.m_lastIndexPath) ) {
+                string file = Directory.Exists(Params.m_lastIndexPath) ? Directory.GetFiles(Params.m_lastIndexPath, "*.xml").FirstOrDefault() : null;
+                if ( file != null )
+                    info = XDocument.Load(file).Root;
+            }
+            else {
+                string name = string.IsNullOrEmpty(Params.m_lastIncrementFile) ? $"{Params.m_backupProfileName}_info_{Params.m_incrementalCreationDate}.xml" : Params.m_lastIncrementFile;
+                if ( Repository.Repository.Exists(name) )
+                    info = Repository.Repository.LoadInfo(name);
+            }
+            addDebug(info == null ? "No previous index: every file counts as changed" : $"Previous index of '{info.Attribute("created").Value}'");
+            foreach ( XElement archive in info == null ? Enumerable.Empty<XElement>() : info.Elements("archive") ) {
+                foreach ( XElement file in archive.Elements() )
+                    index[archive.Attribute("name").Value + "|" + file.Attribute("path").Value] = file.Attribute("size").Value + "|" + file.Attribute("time").Value;
+            }
+            return index;
         }
 
         static bool Changed(Dictionary<string, string> previous, string key, FileInfo file)

@@ -195,14 +195,56 @@ namespace psarepository
                 Parts(name).ForEach(Remove);
         }
 
+        /// <summary>
+        /// The newest full dump with that identity (packed ones too when the repository is not the
+        /// local one), with its newest increment's file, else its own; null when there is none.
+        /// </summary>
         public IncrementalBase GetIncrementalBase(string profile, string server, string operation, string objectIds, List<string> markers, bool localRepo)
         {
-            throw new NotImplementedException("Repository.GetIncrementalBase");
+            string identity = string.Join("|", profile, server, operation, objectIds, string.Join(",", markers));
+            List<Tuple<string, XElement>> dumps = new List<Tuple<string, XElement>>();
+            foreach ( string file in List("", false) ) {
+                if ( InfoName.IsMatch(file) )
+                    dumps.Add(Tuple.Create(file, LoadInfo(file)));
+                else if ( !localRepo && Regex.IsMatch(file, @"\.zip(001)?$") ) {
+                    string name = Regex.Replace(file, "001$", "");
+                    using ( ZipArchive zip = ZipFile.OpenRead(FetchPacked(name)) ) {
+                        ZipArchiveEntry entry = PackedInfo(zip);
+                        if ( entry != null )
+                            dumps.Add(Tuple.Create(name, XDocument.Load(entry.Open()).Root));
+                    }
+                }
+            }
+            List<Tuple<string, XElement>> same = dumps
+                .Where(d => identity == string.Join("|", new[] { "profile", "server", "operation", "objects", "markers" }.Select(a => (string)d.Item2.Attribute(a))))
+                .OrderBy(d => (string)d.Item2.Attribute("created"), StringComparer.Ordinal).ToList();
+            Tuple<string, XElement> full = same.LastOrDefault(d => (string)d.Item2.Attribute("base") == "");
+            if ( full == null )
+                return null;
+            string stamp = (string)full.Item2.Attribute("created");
+            return new IncrementalBase {
+                fullDumpTimestamp = stamp,
+                lastIncrementFile = (same.LastOrDefault(d => (string)d.Item2.Attribute("base") == stamp) ?? full).Item1
+            };
+        }
+
+        /// <summary>
+        /// The info file of a packed dump: the newest one when it holds increments too.
+        /// </summary>
+        static ZipArchiveEntry PackedInfo(ZipArchive zip)
+        {
+            return zip.Entries.Where(e => InfoName.IsMatch(e.FullName)).OrderBy(e => e.FullName, StringComparer.Ordinal).LastOrDefault();
         }
 
         public void ExtractIndexFromPackedDump(string file, string outDir)
         {
-            throw new NotImplementedException("Repository.ExtractIndexFromPackedDump");
+            using ( ZipArchive zip = ZipFile.OpenRead(FetchPacked(file)) ) {
+                ZipArchiveEntry entry = PackedInfo(zip);
+                if ( entry == null )
+                    throw new ApplicationException($"'{file}' holds no dump");
+                Directory.CreateDirectory(outDir);
+                entry.ExtractToFile(Path.Combine(outDir, Path.GetFileName(entry.FullName)), true);
+            }
         }
 
         /// <summary>
@@ -237,11 +279,18 @@ namespace psarepository
         }
 
         /// <summary>
-        /// One zip of the dump's info file and content folder.
+        /// One zip of the dump's info file and content folder; with includeIncrements, of an
+        /// increment's full dump and every increment up to it too.
         /// </summary>
         string Pack(string dump, bool includeIncrements)
         {
             List<string> dumps = new List<string> { dump };
+            Match increment = Regex.Match(dump, @"^(?<full>.*_info_\d{10})_\d{10}\.xml$");
+            if ( includeIncrements && increment.Success ) {
+                Regex chain = new Regex("^" + Regex.Escape(increment.Groups["full"].Value) + @"_\d{10}\.xml$");
+                dumps = List(Path.GetDirectoryName(dump), false).Where(f => chain.IsMatch(f) && string.CompareOrdinal(f, dump) <= 0).OrderBy(f => f, StringComparer.Ordinal).ToList();
+                dumps.Insert(0, increment.Groups["full"].Value + ".xml");
+            }
             string packed = Path.Combine(Cache(), Guid.NewGuid().ToString("N") + ".zip");
             using ( ZipArchive zip = ZipFile.Open(packed, ZipArchiveMode.Create) ) {
                 foreach ( string name in dumps ) {
