@@ -175,8 +175,11 @@ namespace psa9dumpagent
                 if ( Repository.Repository.Exists(name) )
                     info = Repository.Repository.LoadInfo(name);
             }
-            addDebug(info == null ? "No previous index: every file counts as changed" : $"Previous index of '{info.Attribute("created").Value}'");
-            foreach ( XElement archive in info == null ? Enumerable.Empty<XElement>() : info.Elements("archive") ) {
+            if ( info == null ) {
+                addDebug("No previous index: every file counts as changed");
+                return index;
+            }
+            foreach ( XElement archive in info.Elements("archive") ) {
                 foreach ( XElement file in archive.Elements() )
                     index[archive.Attribute("name").Value + "|" + file.Attribute("path").Value] = file.Attribute("size").Value + "|" + file.Attribute("time").Value;
             }

@@ -33,7 +33,7 @@ namespace psarepository
         string m_url;
         string m_root;
         FtpClient m_ftp;
-        string m_cache;
+        static string s_cache;
 
         public Repository(bool verbose)
         {
@@ -52,9 +52,14 @@ namespace psarepository
             Logger.Debug($"Session '{sessionPath}' opened with log level {logLevel}");
         }
 
+        /// <summary>
+        /// Closes the session's log and removes the files that repositories fetched or packed.
+        /// </summary>
         public static void UnInitSession()
         {
             Logger.LogFile = null;
+            if ( s_cache != null && Directory.Exists(s_cache) )
+                Directory.Delete(s_cache, true);
         }
 
         static Group UrlPart(string url, string part)
@@ -120,8 +125,6 @@ namespace psarepository
         {
             m_ftp?.Dispose();
             m_ftp = null;
-            if ( m_cache != null && Directory.Exists(m_cache) )
-                Directory.Delete(m_cache, true);
         }
 
         public string getRepositoryUrl()
@@ -338,11 +341,11 @@ namespace psarepository
             return List(Path.GetDirectoryName(name), false).Where(f => part.IsMatch(f)).OrderBy(f => f, StringComparer.Ordinal).ToList();
         }
 
-        string Cache()
+        static string Cache()
         {
-            if ( m_cache == null )
-                Directory.CreateDirectory(m_cache = CommonEnv.GetTempDirName("torvovio-repository"));
-            return m_cache;
+            if ( s_cache == null )
+                Directory.CreateDirectory(s_cache = CommonEnv.GetTempDirName("torvovio-repository"));
+            return s_cache;
         }
 
         string Remote(string name)
@@ -358,8 +361,7 @@ namespace psarepository
             if ( m_ftp == null )
                 return Path.Combine(m_root, name);
             string local = Path.Combine(Cache(), name);
-            if ( m_ftp.DownloadFile(local, Remote(name)) != FtpStatus.Success )
-                throw new FileNotFoundException($"'{name}' is not in '{getRepositoryUrl()}'");
+            m_ftp.DownloadFile(local, Remote(name));
             return local;
         }
 
