@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.IO;
 
 using PsaFactory;
-using System.Security.Policy;
 
 using psarepository;
 using psabackupcommon;
