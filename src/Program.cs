@@ -617,7 +617,7 @@ Backup node option:
                 // Select Destination
                 FtpSettings ftpSettings = null;
                 if ( !string.IsNullOrEmpty(Output) ) {
-                    ftpSettings = parseOutpuFile(Output, FTPUser, FTPPassword, FTPPassiveMode);
+                    ftpSettings = parseOutputFile(Output, FTPUser, FTPPassword, FTPPassiveMode);
                 }
 
                 if ( command == "export-dump-as-file" ) {
@@ -872,7 +872,7 @@ Backup node option:
             }
         }
 
-        static private FtpSettings parseOutpuFile(string output, string ftpLogin, string ftpPassword, bool usePassive)
+        static private FtpSettings parseOutputFile(string output, string ftpLogin, string ftpPassword, bool usePassive)
         {
             FtpSettings ftpSettings = null;
             if ( output.StartsWith("ftp://") || output.StartsWith("ftps://") ) {
@@ -985,7 +985,7 @@ Backup node option:
         /// Removes one pair of matching outer double or single quotes, so quoted option tokens
         /// still match their names. An unmatched quote is left as-is.
         /// </summary>
-        static private string parseAgrument(string argument)
+        static private string parseArgument(string argument)
         {
             if ( !string.IsNullOrEmpty(argument) ) {
                 if ( argument.StartsWith("\"") && argument.EndsWith("\"") || argument.StartsWith("'") && argument.EndsWith("'") )
@@ -1006,7 +1006,7 @@ Backup node option:
 
             int index = 0;
             while ( index < arguments.Count ) {
-                string argument = parseAgrument(arguments[index]);
+                string argument = parseArgument(arguments[index]);
 
                 if ( argument.StartsWith("-v") ) {
                     int count = 0;
@@ -1050,7 +1050,7 @@ Backup node option:
         static private bool getOption(List<string> arguments, string shortValue, string longValue)
         {
             for ( int i = 0; i < arguments.Count; i++ ) {
-                string argument = parseAgrument(arguments[i]);
+                string argument = parseArgument(arguments[i]);
 
                 // A long option such as "--no-gzip" also starts with "-", but the offset-1 compare
                 // then sees "-no-gzip" against a one-letter short name, so it never matches as a
@@ -1079,7 +1079,7 @@ Backup node option:
         static private string getOptionValue(List<string> arguments, string shortValue, string longValue, string delimiter)
         {
             for ( int i = 0; i < arguments.Count; i++ ) {
-                string argument = parseAgrument(arguments[i]);
+                string argument = parseArgument(arguments[i]);
 
                 string option = null;
                 if ( shortValue != null && argument.StartsWith("-") && string.Compare(argument, 1, shortValue, 0, shortValue.Length, false) == 0 ) {
@@ -1237,9 +1237,9 @@ Backup node option:
                     srcRepo.ConnectToStd(dumpParams.m_repositoryUrl, dumpParams.m_repositoryLogin, Psafactory.psa.DecryptPassword(dumpParams.m_repositoryPassword));
                 }
 
-                string outpuDir;
+                string outputDir;
                 string destinationFileName;
-                destRepo = connectToRepository(dumpParams, ftp, outputFile, out outpuDir, out destinationFileName);
+                destRepo = connectToRepository(dumpParams, ftp, outputFile, out outputDir, out destinationFileName);
 
                 string extension;
                 string destFileName;
@@ -1285,7 +1285,7 @@ Backup node option:
                     // Exported names are made absolute against the destination directory or FTP
                     // URL before they are written.
                     for ( int i = 0; i < outputFiles.Count; i++ ) {
-                        outputFiles[i] = Path.Combine(outpuDir, outputFiles[i]);
+                        outputFiles[i] = Path.Combine(outputDir, outputFiles[i]);
                     }
 
                     writeOutputFiles(outputFiles, dumpParams.m_sessionPath);
@@ -1390,9 +1390,9 @@ Backup node option:
                 if ( localFile == null )
                     repo = dumpEnv.Repository.Repository;
                 else {
-                    string outpuDir;
+                    string outputDir;
                     string destinationFileName;
-                    repo = connectToRepository(dumpParams, ftp, localFile, out outpuDir, out destinationFileName);
+                    repo = connectToRepository(dumpParams, ftp, localFile, out outputDir, out destinationFileName);
                 }
 
                 IncrementalBase incrBase = null;
@@ -1478,24 +1478,24 @@ Backup node option:
             return true;
         }
 
-        static private Repository connectToRepository(DumpParams dumpParams, FtpSettings ftp, string localFile, out string outpuDir, out string fileName)
+        static private Repository connectToRepository(DumpParams dumpParams, FtpSettings ftp, string localFile, out string outputDir, out string fileName)
         {
             Repository retVal = new Repository(dumpParams.m_verboseLevel > 0);
 
             if ( ftp != null ) {
                 string schema = ftp.UseFtps ? "ftps" : "ftp";
                 var strPort = string.IsNullOrEmpty(ftp.Port) ? "" : $":{ftp.Port}";
-                outpuDir = $"{schema}://{ftp.Host}{strPort}/{ftp.Directory}".Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                outputDir = $"{schema}://{ftp.Host}{strPort}/{ftp.Directory}".Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 fileName = ftp.FileName;
 
-                retVal.Connect(outpuDir, ftp.Login, Psafactory.psa.DecryptPassword(ftp.Password), ftp.PassiveMode);
+                retVal.Connect(outputDir, ftp.Login, Psafactory.psa.DecryptPassword(ftp.Password), ftp.PassiveMode);
             }
             else {
-                outpuDir = "";
+                outputDir = "";
                 fileName = "";
 
-                Repository.DecomposeUrl(localFile.Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), out outpuDir, out fileName);
-                retVal.Connect(outpuDir, null, null);
+                Repository.DecomposeUrl(localFile.Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), out outputDir, out fileName);
+                retVal.Connect(outputDir, null, null);
             }
 
             return retVal;
