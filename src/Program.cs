@@ -417,8 +417,8 @@ Backup node option:
                 // ("--dump-file-name name"), not from "=value".
                 string dumpFileName = getOptionValue(arguments, null, "dump-file-name", string.Empty);
 
-                string OnlyMailMode = getOptionValue(arguments, null, "mail-content", "=");
-                string OnlyMsSqlMode = getOptionValue(arguments, null, "mssql-db-content", "=");
+                string MailContentMode = getOptionValue(arguments, null, "mail-content", "=");
+                string MsSqlContentMode = getOptionValue(arguments, null, "mssql-db-content", "=");
 
                 dumpParams.ConfigurationOnly = getOption(arguments, "c", "configuration");
 
@@ -566,8 +566,8 @@ Backup node option:
                     throw new ApplicationException("'only-hosting' option should not be specified with 'only-database' option");
                 }
 
-                if ( OnlyMailMode != null ) {
-                    switch ( OnlyMailMode ) {
+                if ( MailContentMode != null ) {
+                    switch ( MailContentMode ) {
                         case "native":
                             dumpParams.m_dumpMailContentMode = DumpMailContentMode.NATIVE;
                             break;
@@ -575,12 +575,12 @@ Backup node option:
                             dumpParams.m_dumpMailContentMode = DumpMailContentMode.INDEPENDENT;
                             break;
                         default:
-                            throw new ApplicationException(string.Format("Unknown mail format value '{0}'", OnlyMailMode));
+                            throw new ApplicationException(string.Format("Unknown mail format value '{0}'", MailContentMode));
                     }
                 }
 
-                if ( OnlyMsSqlMode != null ) {
-                    switch ( OnlyMsSqlMode ) {
+                if ( MsSqlContentMode != null ) {
+                    switch ( MsSqlContentMode ) {
                         case "native":
                             dumpParams.m_msSqlDumpFormat = DumpMsSqlFormat.NATIVE;
                             break;
@@ -594,7 +594,7 @@ Backup node option:
                             dumpParams.m_msSqlDumpFormat = DumpMsSqlFormat.NATIVE_IF_POSSIBLE;
                             break;
                         default:
-                            throw new ApplicationException(string.Format("Unknown mssql database content value '{0}'", OnlyMsSqlMode));
+                            throw new ApplicationException(string.Format("Unknown mssql database content value '{0}'", MsSqlContentMode));
                     }
                 }
 
