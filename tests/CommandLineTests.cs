@@ -20,7 +20,7 @@ namespace torvovio.Tests
         public void UnknownCommandFails()
         {
             using ( Session session = new Session() ) {
-                Assert.Equal(255, session.Run("frobnicate", "--session-path=" + session.S));
+                Assert.Equal(255, session.Run("frobnicate", "--session-path=" + session.SessionPath));
                 Assert.Contains("Unkown command 'frobnicate'", session.Out);
                 Assert.StartsWith("status: error", session.Result);
             }
@@ -33,10 +33,10 @@ namespace torvovio.Tests
         public void OptionErrorsAreReported(string option, string message)
         {
             using ( Session session = new Session() ) {
-                Assert.Equal(255, session.Run("server", "--session-path=" + session.S, option));
+                Assert.Equal(255, session.Run("server", "--session-path=" + session.SessionPath, option));
                 Assert.StartsWith("status: error", session.Result);
                 Assert.Contains("error: " + message, session.Result);
-                foreach ( string line in File.ReadAllLines(Path.Combine(session.S, "migration.result")) )
+                foreach ( string line in File.ReadAllLines(Path.Combine(session.SessionPath, "migration.result")) )
                     Assert.Contains(line, session.Err);
             }
         }
@@ -45,9 +45,9 @@ namespace torvovio.Tests
         public void VerboseShowsDebugLines()
         {
             using ( Session session = new Session() ) {
-                session.Run("frobnicate", "--session-path=" + session.S);
+                session.Run("frobnicate", "--session-path=" + session.SessionPath);
                 Assert.DoesNotContain("DEBUG", session.Err);
-                session.Run("frobnicate", "--session-path=" + session.S, "-v");
+                session.Run("frobnicate", "--session-path=" + session.SessionPath, "-v");
                 Assert.Contains("DEBUG", session.Err);
             }
         }

@@ -35,7 +35,7 @@ namespace torvovio.Tests
                 string[] outputFile = { "--output-file=" + output };
                 var cases = new[] { ("--dump-file-name", repository.Concat(outputFile)), ("--repository-url", dumpName.Concat(outputFile)), ("--output-file", dumpName.Concat(repository)) };
                 foreach ( var (missing, given) in cases ) {
-                    Assert.Equal(255, session.Run(new[] { "export-dump-as-file", "--session-path=" + session.S }.Concat(given).ToArray()));
+                    Assert.Equal(255, session.Run(new[] { "export-dump-as-file", "--session-path=" + session.SessionPath }.Concat(given).ToArray()));
                     Assert.Contains($"option '{missing}' is required!", session.Result);
                 }
             }
@@ -148,7 +148,7 @@ namespace torvovio.Tests
         {
             using ( Session session = new Session() ) {
                 string repository = "repo" + Guid.NewGuid().ToString("N");
-                Assert.Equal(0, session.Run("domains-name", "a.test", "--session-path=" + session.S, $"--backup-node=ftp://user:secret@{m_ftp.Address}/{repository}"));
+                Assert.Equal(0, session.Run("domains-name", "a.test", "--session-path=" + session.SessionPath, $"--backup-node=ftp://user:secret@{m_ftp.Address}/{repository}"));
                 string dump = Assert.Single(session.DumpNames);
                 Assert.True(File.Exists(Path.Combine(m_ftp.Dir, repository, dump)));
                 Assert.True(File.Exists(Path.Combine(m_ftp.Dir, repository, Path.GetFileNameWithoutExtension(dump), "a.test", "hosting.zip")));

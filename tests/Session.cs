@@ -17,11 +17,11 @@ namespace torvovio.Tests
         public string Out;
         public string Err;
 
-        public string S => Path.Combine(Root, "session");
+        public string SessionPath => Path.Combine(Root, "session");
         public string Host => Path.Combine(Root, "host");
         public string Repo => Path.Combine(Root, "repo");
-        public string Result => File.ReadAllText(Path.Combine(S, "migration.result"));
-        public string[] DumpNames => File.ReadAllLines(Path.Combine(S, "dump-name"));
+        public string Result => File.ReadAllText(Path.Combine(SessionPath, "migration.result"));
+        public string[] DumpNames => File.ReadAllLines(Path.Combine(SessionPath, "dump-name"));
 
         public Session()
         {
@@ -68,7 +68,7 @@ namespace torvovio.Tests
         /// </summary>
         public int Backup(params string[] args)
         {
-            return Run(args.Concat(new[] { "--session-path=" + S, "--repository-url=" + Repo }).ToArray());
+            return Run(args.Concat(new[] { "--session-path=" + SessionPath, "--repository-url=" + Repo }).ToArray());
         }
 
         public XElement Info(string name)
